@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace LorlaVio.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}

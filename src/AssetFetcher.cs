@@ -5,7 +5,7 @@ using System.Xml.Linq;
 
 public class AssetFetcher
 {
-    public const string AssetEndpoint = "https://builds.example";
+    public static string AssetEndpoint = Environment.GetEnvironmentVariable("LORLAVIO_ASSET_ENDPOINT") ?? "https://builds.example";
     private HttpClient httpClient = new HttpClient();
 
     private List<BuildArchive> buildArchives = new List<BuildArchive>();
@@ -123,7 +123,7 @@ public class AssetFetcher
 
     public async Task<string> FetchChangelog()
     {
-        return await httpClient.GetStringAsync("https://builds.example/changelog.md");
+        return await httpClient.GetStringAsync(AssetEndpoint + "/changelog.md");
     }
 
     public async Task<string> TempDownloadArchiveTo(BuildArchive archive, string dirPath, Action<long, long> progress)

@@ -27,7 +27,7 @@ public partial class GameProfile
     public string? InstalledVersion => this.metadata.Get("version");
 
     public string DirectoryPath => Path.Join([
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "claireluncha",
         "cliffhome",
         "profiles",

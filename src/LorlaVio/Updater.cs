@@ -9,7 +9,7 @@ public static class Updater
 {
     public static async Task CheckAndApplyAsync()
     {
-        var manager = new UpdateManager("https://updates.example/bin/updater");
+        var manager = new UpdateManager(Environment.GetEnvironmentVariable("LORLAVIO_UPDATE_URL") ?? "https://updates.example/bin/updater");
         // Returns at once when not running from a Velopack install, such as during development.
         if (!manager.IsInstalled)
             return;

@@ -74,8 +74,9 @@ public class JobTests
         await vm.PlayButtonClick();
 
         Assert.Equal("", vm.StatusMessage);
+        Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, vm.SelectedProfile!.DirectoryPath);
         Assert.Contains(buttonTexts, t => t.StartsWith("Downloading ") && t.EndsWith("%"));
-        Assert.Equal("1.10.0", new ProfileMetadata(vm.SelectedProfile!.MetadataPath).Get("version"));
+        Assert.Equal("1.10.0", new ProfileMetadata(vm.SelectedProfile.MetadataPath).Get("version"));
         Assert.Contains("Launching ", vm.LogText);
         Assert.Contains("Cliffhome is running\n", vm.LogText);
         Assert.Contains("Err: Cliffhome has no sound card\n", vm.LogText);

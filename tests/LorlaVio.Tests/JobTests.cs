@@ -53,8 +53,7 @@ public class JobTests
     [AvaloniaFact]
     public async Task ChangelogComesFromTheServer()
     {
-        var vm = new MainWindowViewModel();
-        await vm.InitalizeAsync();
+        var vm = await Online();
         for (var i = 0; i < 100 && vm.ChangelogMarkdown == "## Loading..."; i++)
             await Task.Delay(50);
 

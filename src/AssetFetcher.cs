@@ -134,7 +134,7 @@ public class AssetFetcher
         
         Console.Write(url + " -> " + destPath);
         
-        var response = await httpClient.GetAsync(
+        using var response = await httpClient.GetAsync(
             url,
             HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();

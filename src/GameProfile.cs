@@ -136,7 +136,7 @@ public partial class GameProfile
             RedirectStandardError = true,
         };
         
-        var p = Process.Start(processStartInfo) ?? throw new InvalidOperationException("Game didnt start");
+        using var p = Process.Start(processStartInfo) ?? throw new InvalidOperationException("Game didnt start");
         
         p.OutputDataReceived += (_, sea) =>
         {

@@ -138,19 +138,19 @@ public partial class GameProfile
         
         using var p = Process.Start(processStartInfo) ?? throw new InvalidOperationException("Game didnt start");
         
-        p.OutputDataReceived += (_, sea) =>
+        p.OutputDataReceived += (_, args) =>
         {
-            if (sea.Data is not null)
+            if (args.Data is not null)
             {
-                logCallback(sea.Data);
+                logCallback(args.Data);
             }
         };
         
-        p.ErrorDataReceived += (_, seea) =>
+        p.ErrorDataReceived += (_, args) =>
         {
-            if (seea.Data is not null)
+            if (args.Data is not null)
             {
-                logCallback("Err: " + seea.Data);
+                logCallback("Err: " + args.Data);
             }
         };
         

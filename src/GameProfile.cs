@@ -244,16 +244,16 @@ public partial class GameProfile
 
         if (fileType == "zip")
         {
-            using var za = File.OpenRead(path);
-            await ZipFile.ExtractToDirectoryAsync(za, this.GamePath, overwriteFiles: true);
+            using var archiveStream = File.OpenRead(path);
+            await ZipFile.ExtractToDirectoryAsync(archiveStream, this.GamePath, overwriteFiles: true);
         }
         else if (fileType == "tar.gz")
         {
             Directory.CreateDirectory(this.GamePath);
 
-            using var destinationStream = File.OpenRead(path);
-            using var zlibStream = new GZipStream(destinationStream, CompressionMode.Decompress);
-            await TarFile.ExtractToDirectoryAsync(zlibStream, this.GamePath, overwriteFiles: true);
+            using var archiveStream = File.OpenRead(path);
+            using var gzipStream = new GZipStream(archiveStream, CompressionMode.Decompress);
+            await TarFile.ExtractToDirectoryAsync(gzipStream, this.GamePath, overwriteFiles: true);
         }
         else
         {

@@ -176,9 +176,8 @@ public partial class GameProfile
     public async Task<string> DownloadArchive(AssetFetcher fetcher, Action<long, long> progress)
     {
         BuildArchiveType relevantArchiveType = this.GetRelevantArchiveType();
-        BuildArchive? archive = fetcher.GetBuildArchive(this.Version, relevantArchiveType) ?? throw new ArgumentException("Where is it");
-        string path = await fetcher.TempDownloadArchiveTo(archive.Value, this.DirectoryPath, progress);
-        return path;
+        BuildArchive archive = fetcher.GetBuildArchive(this.Version, relevantArchiveType) ?? throw new ArgumentException("Where is it");
+        return await fetcher.TempDownloadArchiveTo(archive, this.DirectoryPath, progress);
     }
 
     public async Task SetupTempArchive(string path)

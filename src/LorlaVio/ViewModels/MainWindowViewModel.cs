@@ -161,7 +161,7 @@ public partial class MainWindowViewModel : ViewModelBase
         catch (Exception ex)
         {
             Console.Error.WriteLine(ex);
-            StatusMessage = $"oh no :( " + ex.Message;
+            StatusMessage = "oh no :( " + ex.Message;
         }
         // Resets the button text after a run or a failure, since it was overwritten above.
         OnSelectedProfileChanged(SelectedProfile);
